@@ -1,0 +1,2 @@
+/* placeholder */
+int ReleaseCapture(void) { return 1; }
