@@ -64,7 +64,7 @@ namespace Garmeza.ZssjClient
             if (File.Exists(frameBackground)) { BackgroundImage = Image.FromFile(frameBackground); BackgroundImageLayout = ImageLayout.None; }
             KeyPreview = true;
 
-            header = new Panel();
+            header = new HeaderPanel();
             header.Dock = DockStyle.Top;
             header.Height = 50;
             header.BackColor = Color.Transparent;
@@ -295,6 +295,7 @@ namespace Garmeza.ZssjClient
         private void OnNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
             if (IsGameUrl(e.Uri)) EnterGameMode();
+            else if (gameMode && e.Uri.IndexOf("ct=lander", StringComparison.OrdinalIgnoreCase) >= 0) ExitGameMode();
         }
 
         private async void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
@@ -307,7 +308,7 @@ namespace Garmeza.ZssjClient
                     && blankLoginRecoveryCount < 2)
                 {
                     var readiness = await browser.CoreWebView2.ExecuteScriptAsync(
-                        "(/\\/QQlogin\\/example\\/oauth\\/callback\\.php/i.test(location.pathname)||/\\/weixin\\/user\\.php/i.test(location.pathname))?0:(document.body?document.body.children.length:0)");
+                        "(/\\/QQlogin\\/example\\/oauth\\/callback\\.php/i.test(location.pathname)||/\\/weixin\\/user\\.php/i.test(location.pathname))?1:(document.body?document.body.children.length:0)");
                     if (readiness == "0")
                     {
                         blankLoginRecoveryCount++;
