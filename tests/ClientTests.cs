@@ -17,7 +17,6 @@ namespace Garmeza.ZssjClient.Tests
         {
             using (var client = new Client())
             {
-                var form = client.Form;
                 Assert.Equal(FormBorderStyle.None, client.Get(f => f.FormBorderStyle));
                 Assert.Equal(new Size(1100, 680), client.Get(f => f.ClientSize));
                 var screen = client.Get(f => Screen.FromControl(f).WorkingArea);

@@ -159,7 +159,10 @@ namespace Microsoft.Web.WebView2.Core
         internal void Reload() => Send(p => p.Client.SendAsync("Page.reload"));
 
         // Sends to chromium in order, without waiting; a failed step doesn't stop the next.
-        internal void Send(Func<IPage, Task> step) => pending = pending.ContinueWith(t => step(page)).Unwrap();
+        internal void Send(Func<IPage, Task> step)
+        {
+            lock (page) pending = pending.ContinueWith(t => step(page)).Unwrap();
+        }
     }
 }
 
