@@ -103,7 +103,9 @@ namespace Garmeza.ZssjClient.Tests
 
         public T Get<T>(Func<MainForm, T> read) => (T)Form.Invoke(new Func<T>(() => read(Form)));
 
-        public Button HeaderButton(string text) => Get(f => f.Controls.OfType<HeaderPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == text));
+        public static HeaderPanel HeaderOf(Form form) => form.Controls.OfType<HeaderPanel>().Single();
+
+        public Button HeaderButton(string text) => Get(f => HeaderOf(f).Controls.OfType<Button>().Single(b => b.Text == text));
 
         public void Click(string text) => Form.BeginInvoke(new Action(() => HeaderButton(text).PerformClick()));
 

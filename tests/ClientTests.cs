@@ -22,7 +22,7 @@ namespace Garmeza.ZssjClient.Tests
                 var screen = client.Get(f => Screen.FromControl(f).WorkingArea);
                 Assert.Equal(new Point(screen.Left + (screen.Width - 1100) / 2, screen.Top + (screen.Height - 680) / 2), client.Get(f => f.Location));
                 Assert.Equal(new[] { "刷新", "官网", "攻略", "礼包", "客服", "—", "□", "×" },
-                    client.Get(f => f.Controls.OfType<HeaderPanel>().Single().Controls.OfType<Button>().Select(b => b.Text).ToArray()));
+                    client.Get(f => Client.HeaderOf(f).Controls.OfType<Button>().Select(b => b.Text).ToArray()));
                 Assert.Equal("正在加载登录页面…", client.Status.Text);
             }
         }
@@ -34,7 +34,7 @@ namespace Garmeza.ZssjClient.Tests
             {
                 var bitmap = client.Get(f =>
                 {
-                    var header = f.Controls.OfType<HeaderPanel>().Single();
+                    var header = Client.HeaderOf(f);
                     var image = new Bitmap(header.Width, header.Height);
                     header.DrawToBitmap(image, new Rectangle(Point.Empty, header.Size));
                     return image;
@@ -205,7 +205,7 @@ namespace Garmeza.ZssjClient.Tests
 
         private static Panel[] ResizeHandles(Form form) => form.Controls.OfType<Panel>().Where(p => !(p is HeaderPanel)).ToArray();
 
-        private static Panel GoldBorder(Form form) => form.Controls.OfType<HeaderPanel>().Single().Controls.OfType<Panel>().Single();
+        private static Panel GoldBorder(Form form) => Client.HeaderOf(form).Controls.OfType<Panel>().Single();
 
         private static void Drag(int x, int y, int dx, int dy) =>
             Client.XDoTool($"mousemove {x} {y} mousedown 1 sleep 0.5 mousemove {x + dx / 2} {y + dy / 2} sleep 0.3 mousemove {x + dx} {y + dy} sleep 0.5 mouseup 1");
