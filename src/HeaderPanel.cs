@@ -17,8 +17,8 @@ internal sealed class HeaderPanel : Panel
     public HeaderPanel()
     {
         // These styles make the control paint itself in WM_PAINT through a back buffer, so the
-        // gradient redraws without flicker.
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+        // gradient redraws without flicker, and repaint whole on every resize.
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
     }
 
     protected override void OnPaintBackground(PaintEventArgs e)
@@ -94,6 +94,8 @@ internal sealed class ExitDialog : Form
         if (File.Exists(qrPath))
         {
             qr.Image = Image.FromFile(qrPath);
+            var image = qr.Image;
+            Disposed += (sender, e) => image.Dispose();
         }
         body.Controls.Add(qr);
 

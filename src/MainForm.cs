@@ -266,7 +266,6 @@ namespace Garmeza.ZssjClient
                     "SOLDETO", "战神世纪微端", "WebView2-2.2.8");
                 Directory.CreateDirectory(userDataFolder);
                 var options = new CoreWebView2EnvironmentOptions();
-                options.AdditionalBrowserArguments = "--disable-features=HttpsUpgrades,HttpsFirstModeV2 --allow-running-insecure-content";
                 var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder, options);
                 await browser.EnsureCoreWebView2Async(environment);
                 browser.CoreWebView2.Settings.AreDevToolsEnabled = false;
