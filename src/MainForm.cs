@@ -159,13 +159,12 @@ namespace Garmeza.ZssjClient
             panel.Visible = false;
             panel.Cursor = cursor;
             panel.BackColor = Color.FromArgb(23, 19, 17);
-            int resizeCode = hitTest;
             panel.MouseDown += (sender, e) =>
             {
                 if (e.Button != MouseButtons.Left || !gameMode) return;
-                RestoreForEdgeResize(resizeCode);
+                RestoreForEdgeResize(hitTest);
                 ReleaseCapture();
-                SendMessage(Handle, WmNcLButtonDown, new IntPtr(resizeCode), IntPtr.Zero);
+                SendMessage(Handle, WmNcLButtonDown, new IntPtr(hitTest), IntPtr.Zero);
             };
             Controls.Add(panel);
             return panel;
