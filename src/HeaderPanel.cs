@@ -99,7 +99,7 @@ internal sealed class ExitDialog : Form
         }
         body.Controls.Add(qr);
 
-        var thanks = new Label
+        var giftNotice = new Label
         {
             Bounds = new Rectangle(20, 300, 340, 34),
             Text = "关注公众号添加客服领取礼包",
@@ -107,7 +107,7 @@ internal sealed class ExitDialog : Form
             Font = new Font("Microsoft YaHei UI", 12, FontStyle.Bold),
             ForeColor = Color.FromArgb(238, 199, 112)
         };
-        body.Controls.Add(thanks);
+        body.Controls.Add(giftNotice);
 
         var prompt = new Label
         {
