@@ -66,6 +66,7 @@ namespace Garmeza.ZssjClient.Tests
                 Assert.True(client.Status.Visible);
             }
         }
+
         [Fact]
         public void TagsTheLoginAndRegisterFormsWithTheChannel()
         {
